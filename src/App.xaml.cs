@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ModbusSimulator
+{
+    public partial class App : Application
+    {
+    }
+}

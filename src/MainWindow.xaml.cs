@@ -237,21 +237,32 @@ namespace ModbusSimulator
                 var stream = client.GetStream();
                 stream.ReadTimeout = 5000;
 
-                // 260 bytes is the largest Modbus TCP frame (7-byte MBAP + 253-byte PDU). Each
-                // read is handed to ProcessModbusRequest as one whole request.
+                // 260 bytes is the largest Modbus TCP frame (7-byte MBAP + 253-byte PDU). Reads
+                // are gathered in it and each whole frame is handed to ProcessModbusRequest.
                 byte[] buffer = new byte[260];
+                int buffered = 0;
 
                 while (!token.IsCancellationRequested && client.Connected)
                 {
                     // A read of 0 bytes means the client closed the connection, which ends the
                     // loop and reaches the finally block.
-                    int bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length, token);
+                    int bytesRead = await stream.ReadAsync(buffer, buffered, buffer.Length - buffered, token);
                     if (bytesRead == 0) break;
+                    buffered += bytesRead;
 
-                    byte[]? response = ProcessModbusRequest(buffer, bytesRead);
-                    if (response != null && response.Length > 0)
+                    // The MBAP length (bytes 4-5) counts the bytes after it, so a frame is
+                    // 6 + length bytes. A partial frame waits for the next read; the bytes after
+                    // a frame are kept for the next one.
+                    int frameLength;
+                    while (buffered >= 6 && buffered >= (frameLength = 6 + ((buffer[4] << 8) | buffer[5])))
                     {
-                        await stream.WriteAsync(response, 0, response.Length, token);
+                        byte[]? response = ProcessModbusRequest(buffer, frameLength);
+                        if (response != null && response.Length > 0)
+                        {
+                            await stream.WriteAsync(response, 0, response.Length, token);
+                        }
+                        buffered -= frameLength;
+                        Array.Copy(buffer, frameLength, buffer, 0, buffered);
                     }
                 }
             }
@@ -271,12 +282,13 @@ namespace ModbusSimulator
         private byte[]? ProcessModbusRequest(byte[] request, int length)
         {
             // A Modbus TCP frame needs the 7-byte MBAP header plus the function code before
-            // anything can be parsed; shorter reads get no reply at all, not even an exception
+            // anything can be parsed; shorter frames get no reply at all, not even an exception
             // frame.
             if (length < 8) return null;
 
             // MBAP layout: bytes 0-1 transaction id and 2-3 protocol id are echoed back unchanged,
-            // bytes 4-5 (length) are not read, byte 6 is the unit id and byte 7 the function code.
+            // bytes 4-5 (length) frame the request in HandleClient, byte 6 is the unit id and
+            // byte 7 the function code.
             ushort transId = (ushort)((request[0] << 8) | request[1]);
             ushort protoId = (ushort)((request[2] << 8) | request[3]);
             byte unitId = request[6];

@@ -215,7 +215,7 @@ namespace ModbusSimulator
                 try
                 {
                     var client = await _server.AcceptTcpClientAsync(token);
-                    AddLog($"客户端连接: {((System.Net.IPEndPoint)client.Client.RemoteEndPoint!).Address}");
+                    AddLog($"客户端连接: {((IPEndPoint)client.Client.RemoteEndPoint!).Address}");
                     // Each client is served on its own task. All clients share the point
                     // collections, and access to them goes through the UI dispatcher.
                     _ = Task.Run(() => HandleClient(client, token), token);
@@ -230,7 +230,7 @@ namespace ModbusSimulator
 
         private async Task HandleClient(TcpClient client, CancellationToken token)
         {
-            var endPoint = (System.Net.IPEndPoint)client.Client.RemoteEndPoint!;
+            var endPoint = (IPEndPoint)client.Client.RemoteEndPoint!;
 
             try
             {
